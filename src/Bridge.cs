@@ -368,8 +368,8 @@ public sealed class Bridge
             runner = Platform.Linux ? new
             {
                 choices = Runner.Choices().Select(c => new { value = c.Value, label = c.Name, available = c.Available }),
-                choice = Runner.Resolve(s).Choice,
-                active = Runner.Resolve(s).Name,
+                choice = Runner.Resolve(s).Kind,
+                active = Runner.Resolve(s).Command,
                 prefix = string.IsNullOrEmpty(s.LinuxPrefix) ? Runner.DefaultPrefix : s.LinuxPrefix,
                 protons = Runner.Protons(),
             } : null,
