@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace FM3Launcher;
@@ -16,6 +17,9 @@ public static class Wheel
 
     static readonly object Gate = new();
     static FileStream? _open;
+
+    struct PollFd { public int Fd; public short Events, Revents; }
+    [DllImport("libc", SetLastError = true)] static extern int poll(ref PollFd fds, uint count, int timeout);
 
     /// <summary>The file's keys over the defaults, kept as key=value lines like settings.ini.</summary>
     public static Dictionary<string, string> Load()
@@ -74,6 +78,9 @@ public static class Wheel
             {
                 while (_open == stream)
                 {
+                    // Waits a moment at a time, so Stop closes the device without waiting for its next event.
+                    var ready = new PollFd { Fd = (int)stream.SafeFileHandle.DangerousGetHandle(), Events = 1 };
+                    if (poll(ref ready, 1, 200) <= 0) continue;
                     stream.ReadExactly(ev);
                     ushort type = BinaryPrimitives.ReadUInt16LittleEndian(ev.AsSpan(ev.Length - 8));
                     ushort code = BinaryPrimitives.ReadUInt16LittleEndian(ev.AsSpan(ev.Length - 6));

@@ -26,7 +26,7 @@ public class WheelTests : IDisposable
     }
 
     [Fact]
-    public void LiveViewPushesWhatTheWheelSends()
+    public void LiveViewShowsTheWheelAndStopLeavesItToTheForceFeedbackTest()
     {
         _page.Ask("wheel.start");
         using (var wheel = Harness.Stub("wheel", _fifo, "abs:0=-1200", "key:288=1", "abs:2=255"))
@@ -39,19 +39,13 @@ public class WheelTests : IDisposable
         Assert.Empty(snapshots[0]["axes"]!.AsObject());
         Assert.Equal((-1200, 255, 1), ((int)snapshots[3]["axes"]!["0"]!, (int)snapshots[3]["axes"]!["2"]!, (int)snapshots[3]["buttons"]!["288"]!));
 
-        // Stopped: what the wheel sends after that reaches nobody.
+        // Stopped, the device is closed: the force-feedback test's events all reach the wheel.
         _page.Ask("wheel.stop");
-        Harness.Stub("wheel", _fifo, "abs:0=5").WaitForExit(2000);
         Thread.Sleep(300);
-        Assert.Equal(4, _page.Events("wheel").Count);
-    }
-
-    [Fact]
-    public void ForceFeedbackTestSpringsTheCentreAndLetsGo()
-    {
-        using var wheel = Harness.Stub("wheel", _fifo, "--ff");
+        using var ff = Harness.Stub("wheel", _fifo, "--ff");
         _page.Ask("wheel.fftest");
-        Assert.Equal(["EV_FF code 0x61 (FF_AUTOCENTER) value 26214", "EV_FF code 0x61 (FF_AUTOCENTER) value 0"], wheel.StandardOutput.ReadToEnd().Trim().Split('\n'));
+        Assert.Equal(["EV_FF code 0x61 (FF_AUTOCENTER) value 26214", "EV_FF code 0x61 (FF_AUTOCENTER) value 0"], ff.StandardOutput.ReadToEnd().Trim().Split('\n'));
+        Assert.Equal(4, _page.Events("wheel").Count);
     }
 
     [Fact]
