@@ -48,13 +48,15 @@ public static class Stfs
         long Table(int level, long b) =>
             Raw(level == 0 ? b / PerTable * PerTable : level == 1 ? Math.Max(b / PerLevel1 * PerLevel1, PerTable) : PerLevel1) - (level + 1) * step;
 
+        // The top level the walk starts at; with one copy, level 0 is read directly.
+        int top = step == 1 ? 0 : allocated <= PerTable ? 0 : allocated <= PerLevel1 ? 1 : 2;
+
         // The next block of a chain, from block b's entry in its level-0 table. With two copies, the top
         // table's active copy is bit 1 of the separation byte, and each lower one is marked in its parent's entry.
         long Next(long b)
         {
-            int top = allocated <= PerTable ? 0 : allocated <= PerLevel1 ? 1 : 2;
             int copy = step == 2 && (separation & 2) != 0 ? 1 : 0;
-            for (int level = step == 1 ? 0 : top; ; level--)
+            for (int level = top; ; level--)
             {
                 long index = b / (level == 0 ? 1 : level == 1 ? PerTable : PerLevel1) % PerTable;
                 var entry = Read(fs, first + (Table(level, b) + copy) * Block + index * 0x18 + 0x14, 4);

@@ -11,8 +11,7 @@ public static class Web
 
     static readonly Dictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase)
     {
-        [".html"] = "text/html; charset=utf-8", [".js"] = "text/javascript", [".css"] = "text/css",
-        [".png"] = "image/png", [".svg"] = "image/svg+xml", [".json"] = "application/json",
+        [".html"] = "text/html; charset=utf-8", [".png"] = "image/png",
     };
 
     /// <summary>A file of the page by its path in the address, or null when there is none.</summary>
