@@ -32,9 +32,10 @@ public static partial class Benchmark
         var profiles = Profiles.Root;
         // A fresh install has no saved-in-the-game "last profile" yet; measure the
         // default one then instead of refusing - what the player gets either way.
-        var source = Directory.Exists(Path.Combine(profiles, "Baseline"))
-            ? "Baseline"
-            : GameSettings.Load().Profile;
+        var current = GameSettings.Load().Profile;
+        var source = Directory.Exists(Path.Combine(profiles, Profiles.FolderName(current)))
+            ? current
+            : "Baseline";
         var src = Path.Combine(profiles, Profiles.FolderName(source));
         if (!Directory.Exists(src)) throw new InvalidOperationException($"There is no {source} profile to copy for the benchmark.");
 

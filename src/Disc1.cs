@@ -39,9 +39,12 @@ public static class Disc1
                 : "That folder's default.xex isn't the one from Forza Motorsport 3 Ultimate Collection (USA), Disc 1.");
         var bytes = files.Sum(x => x.Size);
         Directory.CreateDirectory(dest);
+        // Image paths use backslashes: with this system's separator, nested files land in
+        // subfolders on Linux too.
+        string Target(XIso.File x) => Path.Combine(dest, x.Path.Replace('\\', Path.DirectorySeparatorChar));
         // Bytes already on disk are credited back to free space, since overwriting them frees that
         // much; a 7,000 MB disc with 3,000 MB present needs about 4,000 MB free plus the margin.
-        long already = files.Sum(x => File.Exists(Path.Combine(dest, x.Path)) ? new FileInfo(Path.Combine(dest, x.Path)).Length : 0);
+        long already = files.Sum(x => File.Exists(Target(x)) ? new FileInfo(Target(x)).Length : 0);
         var drive = new DriveInfo(Path.GetPathRoot(dest));
         // 256 << 20 keeps a 256 MB margin on top of the disc's total.
         if (drive.AvailableFreeSpace + already < bytes + (256 << 20))
@@ -51,7 +54,7 @@ public static class Disc1
         int last = -1;
         foreach (var f in files)
         {
-            var path = Path.Combine(dest, f.Path);
+            var path = Target(f);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             // Only the length is compared, so a file of the right size with different content is
             // kept.

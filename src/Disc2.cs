@@ -77,7 +77,7 @@ public static class Disc2
                 var name = Path.GetFileName(f);
                 // In a folder, a file counts if it sits in a ...\4D53084D\00000002 folder or
                 // carries a known package name, so one folder can mix both.
-                if (Path.GetDirectoryName(f).EndsWith(@"4D53084D\00000002", StringComparison.OrdinalIgnoreCase)
+                if (Path.GetDirectoryName(f).EndsWith(Path.Combine("4D53084D", "00000002"), StringComparison.OrdinalIgnoreCase)
                     || Packages.Contains(name, StringComparer.OrdinalIgnoreCase))
                     r.Add(new(name, f, 0, new FileInfo(f).Length));
             }

@@ -89,7 +89,9 @@ public static class Platform
             ? "Copying needs wl-clipboard (wl-copy)."
             : "Copying needs xclip."); }
 
-        // Disposing the stream closes stdin, which tells the tool the image is complete.
+        // Disposing the stream closes stdin, which tells the tool the image is complete; the
+        // process handle is released after it.
+        using var started = proc;
         using var stdin = proc.StandardInput.BaseStream;
         stdin.Write(png);
     }

@@ -65,9 +65,12 @@ public class GameTests : IDisposable
         s["maxFps"] = 144;
         page.Ask("save", s);
         page.Ask("profiles.list");
+        // The current profile is the one measured, not a Baseline one beside it.
+        Directory.CreateDirectory(Path.Combine(Harness.User, "profiles", "Baseline"));
 
         var run = page.Ask("benchmark.run", new { seconds = 20 })!;
         var result = run["result"]!;
+        Assert.Equal("Player", (string?)result["profile"]);
         // 1920x1080 at 2.5 ms a million pixels: 5.18 ms a frame, 192.9 fps held to 144, then 143.5 and 143 in turn.
         Assert.Equal(("1920x1080", 20, 143.5, 143.0, 5.18), ((string?)result["resolution"], (int)result["seconds"]!, (double)result["fpsAvg"]!, (double)result["fpsLowestSecond"]!, (double)result["gpuMs"]!));
         Assert.Equal((2, 1), ((int)result["longFrames"]!, (int)result["longFramesOver10"]!));
