@@ -143,7 +143,7 @@ public static partial class Benchmark
         var frames = LiteLine().Matches(log)
             .Select(m => m.Groups.Values.Skip(1).Select(g => D(g.Value)).ToArray())
             .Where(r => r[0] >= t0 && r[0] < t1).ToList();
-        // Average, Min and Max throw on an empty list, and snap[Count / 2] would index past the
+        // Average, Min and Max throw on an empty list, and p99s[Count / 2] would index past the
         // end, so an empty window must stop here.
         if (frames.Count == 0)
             throw new InvalidOperationException("No performance lines in the measured part of fm3.log.");
@@ -153,8 +153,8 @@ public static partial class Benchmark
 
         var size = SizeLine().Match(log);
         // Sorted per-line p99 values. The reported P99Ms is their median, not a p99 over all
-        // frames: with 7 lines it is snap[3], and with 8 lines it is snap[4].
-        var snap = frames.Select(r => r[3]).OrderBy(x => x).ToList();
+        // frames: with 7 lines it is p99s[3], and with 8 lines it is p99s[4].
+        var p99s = frames.Select(r => r[3]).OrderBy(x => x).ToList();
         var options = new List<string>();
         if (settings.Upscaler != "off") options.Add($"{settings.Upscaler} q{settings.Upscale}");
         if (settings.PerfPreset != "off") options.Add($"preset {settings.PerfPreset}");
@@ -181,7 +181,7 @@ public static partial class Benchmark
             MaxFps: settings.MaxFps, Options: string.Join(", ", options), Seconds: seconds,
             FpsAvg: Math.Round(frames.Average(r => r[1]), 1),
             FpsLowestSecond: Math.Round(frames.Min(r => r[1]), 1),
-            P99Ms: Math.Round(snap[snap.Count / 2], 2),
+            P99Ms: Math.Round(p99s[p99s.Count / 2], 2),
             WorstMs: Math.Round(frames.Max(r => r[4]), 2),
             LongFrames: longFrames.Count, LongFramesOver10: longFrames.Count(x => x.ms > 10),
             Draws: (int)Math.Round(frames.Average(r => r[5])),

@@ -104,7 +104,7 @@ public static class Disc2
         // total plus 256 MB free.
         if (drive.AvailableFreeSpace < total + (256 << 20))
             throw new IOException($"Not enough free space on {drive.Name}: the packages need {total >> 20:N0} MB, {drive.AvailableFreeSpace >> 20:N0} MB free.");
-        var done2 = new List<string>();
+        var installed = new List<string>();
         int lastPercent = -1;
         foreach (var s in found)
         {
@@ -124,13 +124,13 @@ public static class Disc2
                     report($"{percent}%");
                 }
             });
-            done2.Add(Stfs.FolderName(s.Name));
+            installed.Add(Stfs.FolderName(s.Name));
             report($"{s.Name}: {count} files");
         }
         // The summary checks every known package on disk, not only those installed in this run, so
         // leftovers from earlier runs count.
         var missing = Status().Where(s => !s.Installed).Select(s => s.Name).ToList();
         report(missing.Count == 0 ? "All 8 Disc 2 packages are installed." : "Not installed yet: " + string.Join(", ", missing));
-        return done2;
+        return installed;
     }
 }

@@ -30,16 +30,16 @@ static class Program
         }
 
         // Disc 2 from the command line, with its progress on the console.
-        int asked = Array.IndexOf(args, "--install-disc2");
-        if (asked >= 0)
+        int disc2 = Array.IndexOf(args, "--install-disc2");
+        if (disc2 >= 0)
         {
             // Handle -11 is standard output. When it is missing, as in a program with no console
             // attached, the parent's console is borrowed so the output shows up.
             if (OperatingSystem.IsWindows() && GetStdHandle(-11) == IntPtr.Zero) AttachConsole(-1);
             try
             {
-                if (asked + 1 >= args.Length) throw new ArgumentException("Usage: FM3Launcher --install-disc2 <Disc 2 .iso, its folder, or a package file>");
-                Disc2.Install(args[asked + 1], Console.WriteLine);
+                if (disc2 + 1 >= args.Length) throw new ArgumentException("Usage: FM3Launcher --install-disc2 <Disc 2 .iso, its folder, or a package file>");
+                Disc2.Install(args[disc2 + 1], Console.WriteLine);
                 return 0;
             }
             catch (Exception e) { Console.WriteLine("Error: " + e.Message); return 1; }
@@ -78,7 +78,7 @@ static class Program
             return 0;
         }
 
-        // A benchmark over a number of frames (120 unless given): its progress while it runs, then the
+        // A benchmark over a number of seconds (120 unless given): its progress while it runs, then the
         // result as JSON.
         int measure = Array.IndexOf(args, "--benchmark");
         if (measure >= 0)
@@ -86,12 +86,12 @@ static class Program
             if (OperatingSystem.IsWindows() && GetStdHandle(-11) == IntPtr.Zero) AttachConsole(-1);
             try
             {
-                // A missing or non-numeric count falls back to 120 frames.
-                int frames = measure + 1 < args.Length && int.TryParse(args[measure + 1], out int count) ? count : 120;
+                // A missing or non-numeric count falls back to 120 seconds.
+                int seconds = measure + 1 < args.Length && int.TryParse(args[measure + 1], out int count) ? count : 120;
                 string last = "";
                 // Repeated progress texts are printed once. The async run is waited on
                 // synchronously, since Main is not async.
-                Console.WriteLine(JsonSerializer.Serialize(Benchmark.Run(frames, t => { if (t != last) Console.WriteLine(last = t); }).GetAwaiter().GetResult(),
+                Console.WriteLine(JsonSerializer.Serialize(Benchmark.Run(seconds, t => { if (t != last) Console.WriteLine(last = t); }).GetAwaiter().GetResult(),
                     new JsonSerializerOptions { WriteIndented = true }));
                 return 0;
             }
@@ -137,7 +137,7 @@ static class Program
             return 0;
         }
 
-        // A browser tab when asked for, or under Wine; the native window otherwise.
+        // A browser tab when disc2 for, or under Wine; the native window otherwise.
         if (args.Contains("--browser") || BrowserShell.UnderWine()) return RunInBrowser(BrowserShell.UnderWine() ? "Proton/Wine" : "--browser");
         if (Platform.Linux) Platform.DesktopEntry(); // a icon in the desktop and a way to start
 
