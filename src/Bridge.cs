@@ -157,10 +157,10 @@ public sealed class Bridge
                 var mode = a?["mode"]?.GetValue<string>();
                 // Only the two known mode strings reach the game. Anything else, missing or null
                 // becomes "normal".
-                var trippy = mode == "vr" || mode == "triple" ? a!["mode"]!.GetValue<string>() : "normal";
+                var launchMode = mode == "vr" || mode == "triple" ? mode : "normal";
 
                 // The native window detaches here — nothing to do with it.
-                Game.Launch(null, trippy)?.Dispose();
+                Game.Launch(null, launchMode)?.Dispose();
                 return null;
             }
 
@@ -168,8 +168,7 @@ public sealed class Bridge
             {
                 // With no `seconds` argument, the benchmark runs for 120 seconds. Its output lines
                 // go to the page as `benchmark` events while it runs.
-                var result = await Benchmark.Run(a?["seconds"]?.GetValue<int>() ?? 120,
-                    text => Post(new { @event = "benchmark", data = new { text } }));
+                var result = await Benchmark.Run(a?["seconds"]?.GetValue<int>() ?? 120, OnBenchmarkLine);
                 return new { result, runs = Benchmark.List(20) };
             }
 
