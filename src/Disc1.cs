@@ -58,7 +58,7 @@ public static class Disc1
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             // Only the length is compared, so a file of the right size with different content is
             // kept.
-            if (File.Exists(path) && new FileInfo(path).Length == (long)f.Size)
+            if (File.Exists(path) && new FileInfo(path).Length == f.Size)
                 { done += f.Size; continue; }
             // Writes go to a .part file that replaces the target only once complete, so a crash
             // never leaves a short file under the real name.
@@ -66,7 +66,7 @@ public static class Disc1
             using (var o = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
             {
                 fs.Seek(f.Offset, SeekOrigin.Begin);
-                for (long left = (long)f.Size; left > 0; )
+                for (long left = f.Size; left > 0; )
                 {
                     int c = (int)Math.Min(buffer.Length, left);
                     fs.ReadExactly(buffer, 0, c);
