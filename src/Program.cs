@@ -137,7 +137,7 @@ static class Program
             return 0;
         }
 
-        // A browser tab when disc2 for, or under Wine; the native window otherwise.
+        // A browser tab when asked for, or under Wine; the native window otherwise.
         if (args.Contains("--browser") || BrowserShell.UnderWine()) return RunInBrowser(BrowserShell.UnderWine() ? "Proton/Wine" : "--browser");
         if (Platform.Linux) Platform.DesktopEntry(); // a icon in the desktop and a way to start
 
